@@ -1,0 +1,26 @@
+using Unibase.Platform.Objects.Requests;
+using System.Collections.Generic;
+
+namespace UniConnect.Chats.Requests
+{
+	public class User
+	{
+		public string? ConnectionId { get; set; }
+
+		public long UserId { get; set; }
+
+		public string? UserName { get; set; }
+
+		public string? VersionGuid { get; set; }
+
+		public string? SessionId { get; set; }
+
+		public bool IsChatOpen { get; set; }
+
+		public long ToUserId { get; set; }
+
+		public long ChatGropuId { get; set; }
+
+		public virtual List<ChatGroup> Groups { get; set; }
+	}
+}
