@@ -1,4 +1,3 @@
-using Unibase.Platform.Objects;
 using UniConnect.Chats.Providers;
 using UniConnect.Chats.Requests;
 using System;

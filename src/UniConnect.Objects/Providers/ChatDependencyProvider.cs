@@ -1,5 +1,4 @@
 using Unibase.Dependency;
-using Unibase.Platform.Objects;
 using UniConnect.Calls.Enums;
 using UniConnect.Calls.Managers;
 using UniConnect.Chats.Managers;

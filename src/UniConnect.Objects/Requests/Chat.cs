@@ -1,4 +1,3 @@
-using Unibase.Platform.Requests;
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;

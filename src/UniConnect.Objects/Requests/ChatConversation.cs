@@ -1,4 +1,3 @@
-using Unibase.Platform.Requests;
 
 namespace UniConnect.Chats.Requests
 {

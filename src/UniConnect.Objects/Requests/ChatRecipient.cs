@@ -1,4 +1,3 @@
-using Unibase.Platform.Requests;
 using UniConnect.Chats.Enums;
 
 namespace UniConnect.Chats.Requests

@@ -1,4 +1,3 @@
-using Unibase.Platform.Objects.Requests;
 using System.Collections.Generic;
 
 namespace UniConnect.Chats.Requests

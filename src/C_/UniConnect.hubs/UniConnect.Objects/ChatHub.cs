@@ -10,7 +10,6 @@ using UniConnect.Calls.Managers;
 using UniConnect.Chats.Managers;
 using UniConnect.Chats.Requests;
 using Unibase.Security.Principal;
-using Unibase.Data;
 using Unibase.Platform.Data;
 using UniConnect.Chats;
 using Microsoft.AspNetCore.Authorization;
@@ -21,6 +20,7 @@ using UniConnect.Chats.Packets;
 using UniConnect.Chats.Enums;
 using Unibase.Core.Helpers.Conference.Enums;
 using Unibase.Core.Helpers.Conference.Requests;
+using ChatRecipient = UniConnect.Chats.Infos.ChatRecipient;
 
 namespace UniConnect.Chats.Hubs
 {
@@ -91,7 +91,7 @@ namespace UniConnect.Chats.Hubs
                     _packet.UserName = item.UserName;
                     _packet.ActiveChatGroupId = item.ActiveChatGroupId;
 
-                    UpdateOnlineStatus(item.SessionId, false, item.UserId);
+                    await UpdateOnlineStatus(item.SessionId, false, item.UserId);
 
                     //Calling UpdateLastSeenByRecipientIdAsync from chatmanager
                     await GetChatManager().UpdateLastSeenByRecipientIdAsync(request, item.UserId);
@@ -105,11 +105,11 @@ namespace UniConnect.Chats.Hubs
         #endregion
 
         #region ConnectedUser
-        public void UserConnected(Connect packet)
+        public async Task UserConnected(Connect packet)
         {
             AddConnection(packet.UserName, packet.UserId, packet.UnibaseId, packet.SessionId);
 
-            UpdateOnlineStatus(packet.SessionId, true, packet.UserId);
+            await UpdateOnlineStatus(packet.SessionId, true, packet.UserId);
         }
         #endregion
 
@@ -186,7 +186,7 @@ namespace UniConnect.Chats.Hubs
         #region UnConnectedUser
         public void UserDisConnected(long userId)
         {
-
+            RemoveUser(userId);
         }
         #endregion
 
@@ -394,7 +394,7 @@ namespace UniConnect.Chats.Hubs
         /// <summary>Update the active chat group
         /// </summary>
         /// <param name="packet"></param>
-        public void UpdateActiveChatGroup(Connect packet)
+        public async Task UpdateActiveChatGroup(Connect packet)
         {
             var Connections = ConnectedUsers.Where(u => u.SessionId == packet.SessionId).Select(u => u.ConnectionId).ToList();
 
@@ -403,7 +403,7 @@ namespace UniConnect.Chats.Hubs
                 ConnectedUsers.Find(u => u.SessionId == packet.SessionId).ActiveChatGroupId = packet.ActiveChatGroupId;
                 if (packet.ActiveChatGroupId != 0)
                 {
-                    OnPrivateWindowOpened(packet.ActiveChatGroupId, packet.SessionId);
+                    await OnPrivateWindowOpened(packet.ActiveChatGroupId, packet.SessionId);
                 }
             }
         }

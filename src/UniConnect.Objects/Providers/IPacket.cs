@@ -1,0 +1,6 @@
+namespace UniConnect.Chats.Providers
+{
+	public interface IPacket
+	{
+	}
+}
