@@ -98,6 +98,8 @@ namespace UniConnect.Tests
             User c = await _program.UserAsync();
             Chat first = (await _chats.SaveChatAsync(a.NewActionRequest(), new Requests.Chat { FromUserId = a.Id, ToUserId = c.Id, Message = "hi" })).Result;
             Assert.Equal(await _program.PrivateChatAsync(c, a), first.ChatGroupId);
+            Assert.Contains($"\"ToUserId\":{c.Id},", _program.Log);
+            Assert.Equal("hi", (await _program.RecipientAsync(first.ChatGroupId, c)).LastMessage);
         }
 
         [Fact]
@@ -137,7 +139,7 @@ namespace UniConnect.Tests
             Assert.Equal(media, last.ChatId);
             Assert.Equal(last.MessageSentDate.ToString("MM-dd-yyyy HH:mm:ss"), await _chats.GetMessageLastUpdatedDateAsync(request, group));
             Assert.Equal(media, Assert.Single((await _chats.GetMediaAsync(request, group)).Result).ChatId);
-            Assert.Empty((await _chats.GetConversationAsync(request, 1)).Result);
+            Assert.Equal(first, Assert.Single((await _chats.GetConversationAsync(request, first)).Result).ChatId);
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace UniConnect.Chats.Managers
 		Task<ActionResponse<List<ChatContact>>> MultipleForwardAsync(ActionRequest request,List<Dictionary<string, object>> recipients, List<string> messages);
         Task<ActionResponse<ChatRecipient>> MuteNotificationAsync(ActionRequest request, long chatgroupid);
         Task<SelectResponse<List<ChatContact>>> GetContactsAsync(SelectRequest srequest);
-        Task<SelectResponse<List<Conversation>>> GetConversationAsync(SelectRequest srequest, long chatid);
+        Task<SelectResponse<List<Conversation>>> GetConversationAsync(SelectRequest srequest, string chatid);
         Task<ActionResponse<ChatGroup>> SaveChatGroupAsync(ActionRequest request, Requests.ChatGroup obj);
         Task<SelectResponse<List<ChatContact>>> GetChatContactsAsync(SelectRequest request);
         Task<ActionResponse<Chat>> ClearChatAsync(ActionRequest request, long chatGroupId, long fromUserId);

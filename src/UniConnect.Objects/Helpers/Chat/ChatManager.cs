@@ -404,6 +404,13 @@ namespace UniConnect.Chats.Managers
         ChatGroup groupInfo = new ChatGroup();
         ChatEntity chatEntity = null;
         SelectRequest srequest = SelectRequest.FromRequest(request);
+        if (obj.ChatGroupId == 0)
+        {
+          var info = await GetOrCreateChatGroupAsync(request, obj.FromUserId, obj.ToUserId);
+          groupInfo = info.Result;
+          if (groupInfo != null) obj.ChatGroupId = groupInfo.ChatGroupId;
+        }
+
         SelectResponse<List<ChatRecipient>> chatrecipients = await GetChatRecipientsbyChatGroupIdAsync(srequest, obj.ChatGroupId);
         if (!string.IsNullOrEmpty(obj.ChatId)) chatEntity = await _nsRepository.GetAsync<ChatEntity>(srequest, obj.ChatId);
 
@@ -420,13 +427,6 @@ namespace UniConnect.Chats.Managers
 
           //Set FromUsername
           chatEntity.FromUserName = request.Identity.Name;
-        }
-
-        if (obj.ChatGroupId == 0)
-        {
-          var info = await GetOrCreateChatGroupAsync(request, obj.FromUserId, obj.ToUserId);
-          groupInfo = info.Result;
-          if (groupInfo != null) obj.ChatGroupId = groupInfo.ChatGroupId;
         }
 
         chatEntity.ChatGroupId = obj.ChatGroupId;
@@ -1057,7 +1057,7 @@ namespace UniConnect.Chats.Managers
       return await GetSingleAsync<Chat>(request);
     }
 
-    public async Task<SelectResponse<List<Conversation>>> GetConversationAsync(SelectRequest request, long ChatId)
+    public async Task<SelectResponse<List<Conversation>>> GetConversationAsync(SelectRequest request, string ChatId)
     {
       Exp exp = Exp.Eq(Conversation.Property.ChatId.ToString(), ChatId);
       exp = request.Filter() is null ? exp : request.Filter() & exp;
