@@ -58,7 +58,11 @@ namespace UniConnect.Tests
             await aClient.Connection.InvokeAsync("UserDisConnected", b.Id);
             Task<JsonElement[]> status = aClient.Expect("updatedstatus");
             await aClient.Connection.InvokeAsync("updateotherstatus", a.Session, a.Id);
-            Assert.Empty((await status)[0].EnumerateArray());
+            Assert.Equal(b.Id, Assert.Single((await status)[0].EnumerateArray()).GetInt64());
+            await again.Connection.InvokeAsync("UserDisConnected", b.Id);
+            status = aClient.Expect("updatedstatus", check: args => args[0].GetArrayLength() == 0);
+            await aClient.Connection.InvokeAsync("updateotherstatus", a.Session, a.Id);
+            await status;
         }
 
         [Fact]
@@ -81,12 +85,13 @@ namespace UniConnect.Tests
             User a = await _program.UserAsync(), b = await _program.UserAsync(), blocked = await _program.UserAsync();
             long group = await _program.GroupAsync(a, b, blocked);
             await _program.Chats.BlockUserOrUnblockAsync(a.NewActionRequest(), (await _program.RecipientAsync(group, blocked)).ChatRecipientId);
-            await using Client aClient = await _program.ConnectAsync(a), bClient = await _program.ConnectAsync(b), blockedClient = await _program.ConnectAsync(blocked);
-            Task<JsonElement[]> typing = bClient.Expect("onUserTyping"), blockedTyping = blockedClient.Expect("onUserTyping"), ownTyping = aClient.Expect("onUserTyping");
+            await using Client aClient = await _program.ConnectAsync(a), bClient = await _program.ConnectAsync(b), bOther = await _program.ConnectAsync(b), blockedClient = await _program.ConnectAsync(blocked);
+            Task<JsonElement[]> typing = bClient.Expect("onUserTyping"), otherTyping = bOther.Expect("onUserTyping"), blockedTyping = blockedClient.Expect("onUserTyping"), ownTyping = aClient.Expect("onUserTyping");
 
             await aClient.Connection.InvokeAsync("UserTyping", new Typing { SessionId = a.Session, FromUserId = a.Id, ChatGroupId = group, IsTyping = true });
 
             Assert.Equal(a.Id, (await typing)[0].GetProperty("fromUserId").GetInt64());
+            await otherTyping;
             await Task.Delay(300);
             Assert.False(blockedTyping.IsCompleted || ownTyping.IsCompleted);
         }
@@ -126,6 +131,13 @@ namespace UniConnect.Tests
             Assert.False(delivered.IsCompleted);
             await using Client cClient = await _program.ConnectAsync(c);
             Assert.NotNull((await _program.ChatAsync(saved.ChatId)).MessageDeliveredDate);
+
+            // All are online, only b has the chat open: the message is delivered, not read.
+            await bClient.Connection.InvokeAsync("UpdateActiveChatGroup", Open(b, group));
+            await aClient.Connection.InvokeAsync("SendPrivateMessage", Packet(a, group, "second"));
+            Infos.Chat second = (await _program.Chats.GetChatsByGroupIdAsync(a.NewSelectRequest(), group)).Result.Single(m => m.Message == "second");
+            Assert.NotNull(second.MessageDeliveredDate);
+            Assert.Null(second.MessageReadDate);
         }
 
         [Fact]
@@ -177,15 +189,18 @@ namespace UniConnect.Tests
         }
 
         [Fact]
-        public async Task DeleteForAllReachesOtherConnections()
+        public async Task DeleteForAllReachesTheChatsOtherMembers()
         {
-            User a = await _program.UserAsync(), b = await _program.UserAsync();
-            await using Client aClient = await _program.ConnectAsync(a), bClient = await _program.ConnectAsync(b);
-            Task<JsonElement[]> deleted = bClient.Expect("Deleteforeveryone");
+            User a = await _program.UserAsync(), b = await _program.UserAsync(), outsider = await _program.UserAsync();
+            long chat = await _program.PrivateChatAsync(a, b);
+            await using Client aClient = await _program.ConnectAsync(a), bClient = await _program.ConnectAsync(b), outsiderClient = await _program.ConnectAsync(outsider);
+            Task<JsonElement[]> deleted = bClient.Expect("Deleteforeveryone"), outsiderDeleted = outsiderClient.Expect("Deleteforeveryone");
 
-            await aClient.Connection.InvokeAsync("DeleteForAll", new MessageDetails { FromUserId = a.Id, ChatId = "gone" + a.Id });
+            await aClient.Connection.InvokeAsync("DeleteForAll", new MessageDetails { SessionId = a.Session, FromUserId = a.Id, ChatGroupId = chat, ChatId = "gone" + a.Id });
 
             Assert.Equal("gone" + a.Id, (await deleted)[0].GetProperty("chatId").GetString());
+            await Task.Delay(300);
+            Assert.False(outsiderDeleted.IsCompleted);
         }
 
         [Fact]
@@ -239,9 +254,10 @@ namespace UniConnect.Tests
         {
             User a = await _program.UserAsync(), b = await _program.UserAsync();
             long group = await _program.GroupAsync(a, b);
-            await using Client aClient = await _program.ConnectAsync(a), bClient = await _program.ConnectAsync(b);
+            await using Client aClient = await _program.ConnectAsync(a), bClient = await _program.ConnectAsync(b), bOther = await _program.ConnectAsync(b);
             Task<JsonElement[]> video = bClient.Expect("EnableVedio");
             Task<JsonElement[]> groupMeeting = bClient.Expect("EnableMeeting", 2, args => args[0].GetInt64() == group);
+            Task<JsonElement[]> otherMeeting = bOther.Expect("EnableMeeting", 2, args => args[0].GetInt64() == group);
             Task<JsonElement[]> privateMeeting = aClient.Expect("EnableMeeting", 2, args => args[0].GetInt64() == b.Id);
 
             await aClient.Connection.InvokeAsync("OpenVideo", new Typing { FromUserId = a.Id, ToUserId = b.Id });
@@ -250,6 +266,7 @@ namespace UniConnect.Tests
 
             Assert.Equal(a.Id, (await video)[0].GetProperty("fromUserId").GetInt64());
             Assert.Equal(b.Id, (await groupMeeting)[1].GetInt64());
+            Assert.Equal(b.Id, (await otherMeeting)[1].GetInt64());
             Assert.Equal(a.Id, (await privateMeeting)[1].GetInt64());
             Assert.Contains($"\"ChannelType\":1,\"ConferenceType\":0,\"ConferenceName\":\"group{a.Id}\",\"ConferenceId\":{group}", _program.Log);
             Assert.Contains($"\"ChannelType\":0,\"ConferenceType\":0,\"ConferenceName\":\"{b.Name}\",\"ConferenceId\":{b.Id}", _program.Log);
@@ -260,12 +277,13 @@ namespace UniConnect.Tests
         {
             User a = await _program.UserAsync(), b = await _program.UserAsync();
             long chat = await _program.PrivateChatAsync(a, b);
-            await using Client aClient = await _program.ConnectAsync(a), bClient = await _program.ConnectAsync(b);
-            Task<JsonElement[]> received = bClient.Expect("onMessageReceived");
+            await using Client aClient = await _program.ConnectAsync(a), bClient = await _program.ConnectAsync(b), bOther = await _program.ConnectAsync(b);
+            Task<JsonElement[]> received = bClient.Expect("onMessageReceived"), otherReceived = bOther.Expect("onMessageReceived");
 
             await aClient.Connection.InvokeAsync("SendMessageAndFiles", new Infos.Chat { ChatGroupId = chat, FromUserId = a.Id, FileName = "report.pdf" }, a.Session);
 
             Assert.Equal("report.pdf", (await received)[0].GetProperty("fileName").GetString());
+            Assert.Equal("report.pdf", (await otherReceived)[0].GetProperty("fileName").GetString());
         }
 
         [Fact]

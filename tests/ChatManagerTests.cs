@@ -72,6 +72,10 @@ namespace UniConnect.Tests
             Assert.Equal((ResponseStatus.Error, "no record found"), (renamed.Status, renamed.Message));
             ActionResponse<ChatRecipient> muted = await _chats.MuteNotificationAsync(stranger.NewActionRequest(), group);
             Assert.Equal((ResponseStatus.Error, "failed to update"), (muted.Status, muted.Message));
+            ActionResponse notAdmin = await _chats.UpdateAdminStatusAsync(b.NewActionRequest(), group, b.Id, true);
+            Assert.Equal((ResponseStatus.Error, false), (notAdmin.Status, (await _program.RecipientAsync(group, b)).IsAdmin));
+            ActionResponse notMember = await _chats.UpdateAdminStatusAsync(a.NewActionRequest(), group, stranger.Id, true);
+            Assert.Equal((ResponseStatus.Error, "No Record Found"), (notMember.Status, notMember.Message));
         }
 
         [Fact]
@@ -94,6 +98,9 @@ namespace UniConnect.Tests
             Assert.DoesNotContain($"\"ToUserId\":{blocked.Id},", _program.Log);
             Assert.Equal(request.Message, (await _program.RecipientAsync(group, b)).LastMessage);
             Assert.Null((await _program.RecipientAsync(group, blocked)).LastMessage);
+            Requests.Chat file = new Requests.Chat { ChatGroupId = group, FromUserId = a.Id, FilePath = "/files/report.pdf", FileName = "report.pdf", FileType = "application/pdf" };
+            await _chats.SaveChatAsync(a.NewActionRequest(), file);
+            Assert.Contains($"\"ToUserId\":{b.Id},\"Subject\":\"{a.Name} in group{a.Id}\",\"Message\":\"APPLICATION report.pdf\"", _program.Log);
 
             User c = await _program.UserAsync();
             Chat first = (await _chats.SaveChatAsync(a.NewActionRequest(), new Requests.Chat { FromUserId = a.Id, ToUserId = c.Id, Message = "hi" })).Result;
@@ -154,6 +161,8 @@ namespace UniConnect.Tests
             Assert.Equal(("edited", true), (edited.Message, edited.IsEdit));
             Assert.Equal("edited", (await _program.RecipientAsync(group, b)).LastMessage);
             Assert.Equal(a.Id.ToString(), (await _chats.StarMessageAsync(a.NewActionRequest(), older, a.Id)).Result.IsStared);
+            await _chats.StarMessageAsync(b.NewActionRequest(), older, b.Id);
+            Assert.Equal(b.Id.ToString(), (await _chats.StarMessageAsync(a.NewActionRequest(), older, a.Id)).Result.IsStared);
             Assert.Equal(b.Id.ToString(), (await _chats.DeleteMessageAsync(b.NewActionRequest(), older, b.Id)).Result.ClearChatFor);
             Chat deleted = (await _chats.DeleteForEveryOneAsync(a.NewActionRequest(), newest)).Result;
             Assert.Equal(("", true), (deleted.Message, deleted.IsDelete));
@@ -182,6 +191,37 @@ namespace UniConnect.Tests
             Assert.Equal(("|" + b.Id, null), (chat.ReadUsers, chat.MessageReadDate));
             await _chats.ReadAllMessagesAsync(c.NewActionRequest(), group, c.Id);
             Assert.NotNull((await _program.ChatAsync(chatId)).MessageReadDate);
+        }
+
+        [Fact]
+        public async Task UserIdsInsideOtherIdsAreToldApart()
+        {
+            User a = await _program.UserAsync(), b = await _program.UserAsync();
+            User longer = await _program.UserAsync(userId: ProgramFixture.LongIdBase + a.Id);
+            long group = await _program.GroupAsync(b, a, longer);
+            await _chats.BlockUserOrUnblockAsync(b.NewActionRequest(), (await _program.RecipientAsync(group, longer)).ChatRecipientId);
+            Requests.Chat file = new Requests.Chat { ChatGroupId = group, FromUserId = b.Id, Message = "photo.png", FilePath = "/files/photo.png", FileName = "photo.png", FileType = "image/png", MessageType = 8 };
+            string chatId = (await _chats.SaveChatAsync(b.NewActionRequest(), file)).Result.ChatId;
+            SelectRequest request = a.NewSelectRequest();
+
+            await _chats.UpdateAllMessagesAsync(longer.NewActionRequest());
+            await _chats.UpdateAllMessagesAsync(a.NewActionRequest());
+            await _chats.ReadAllGroupMessagesAsync(longer.NewActionRequest(), group);
+            Assert.Equal(chatId, Assert.Single((await _chats.GetChatsAsync(request, group, a.Id)).Result).ChatId);
+            await _chats.ReadAllGroupMessagesAsync(a.NewActionRequest(), group);
+            Chat chat = await _program.ChatAsync(chatId);
+            Assert.Equal((longer.Id.ToString(), "|" + longer.Id + "|" + a.Id), (chat.BlockedContacts, chat.RecievedUsers));
+            Assert.NotNull(chat.MessageDeliveredDate);
+            Assert.NotNull(chat.MessageReadDate);
+            await _chats.StarMessageAsync(longer.NewActionRequest(), chatId, longer.Id);
+            Assert.Equal(longer.Id + "|" + a.Id, (await _chats.StarMessageAsync(a.NewActionRequest(), chatId, a.Id)).Result.IsStared);
+
+            await _chats.DeleteMessageAsync(longer.NewActionRequest(), chatId, longer.Id);
+            Assert.Equal(chatId, (await _chats.GetLastMessageAsync(request, group)).Result.ChatId);
+            Assert.Equal(chatId, Assert.Single((await _chats.GetMediaAsync(request, group)).Result).ChatId);
+            await _program.ScalarAsync("update unibasenotify_chats set blockedcontacts = null where chatid = $1", chatId);
+            Assert.Equal(chatId, (await _chats.GetLastMessageAsync(request, group)).Result.ChatId);
+            Assert.Equal(chatId, Assert.Single((await _chats.GetMediaAsync(request, group)).Result).ChatId);
         }
 
         [Fact]

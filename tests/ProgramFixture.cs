@@ -37,6 +37,9 @@ namespace UniConnect.Tests
         private WebApplication _app;
         private long _lastId;
 
+        // The users made here keep under LongIdBase, so LongIdBase + a.Id is free and holds a's id.
+        public const long LongIdBase = 1_000_000_000;
+
         public string Url { get; private set; }
 
         public IChatManager Chats => new ChatBroker().GetChatManager();
@@ -57,7 +60,7 @@ namespace UniConnect.Tests
             Console.SetOut(_output);
             _app = Program.Build(new[] { "--urls=" + Url.TrimEnd('/'), "--currenturl=" + Url });
             await _app.StartAsync();
-            _lastId = Convert.ToInt64(await ScalarAsync("select coalesce(max(userid), 0) from unibasecmn_users")) + 1000;
+            _lastId = Convert.ToInt64(await ScalarAsync("select coalesce(max(userid), 0) from unibasecmn_users where userid < $1", LongIdBase)) + 1000;
         }
 
         public async Task DisposeAsync() => await _app.DisposeAsync();
@@ -72,9 +75,9 @@ namespace UniConnect.Tests
         }
 
         // A user with a sign-in session, who is also a contact and an employee.
-        public async Task<User> UserAsync(bool restricted = false)
+        public async Task<User> UserAsync(bool restricted = false, long? userId = null)
         {
-            long id = Interlocked.Increment(ref _lastId);
+            long id = userId ?? Interlocked.Increment(ref _lastId);
             User user = new User(id, "user" + id, Guid.NewGuid().ToString());
             await ScalarAsync("with u as (insert into unibasecmn_users (userid, username, isrestricteduser) values ($1, $2, $3)),"
                 + " c as (insert into galmeliocrm_contacts values ($1, $2)) insert into galmeliocrm_employees values ($1)", id, user.Name, restricted);

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.SignalR;
 
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Immutable;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -29,7 +30,7 @@ namespace UniConnect.Chats.Hubs
         #region Fields
         private static UniConnect.Chats.Managers.IChatManager _chatManager = null;
         private static UniConnect.Calls.Managers.ICallManager _callManager = null;
-        private static List<ChatUser> ConnectedUsers = new List<ChatUser>();
+        private static ImmutableList<ChatUser> ConnectedUsers = ImmutableList<ChatUser>.Empty;
         #endregion
 
         #region Constructors
@@ -73,7 +74,7 @@ namespace UniConnect.Chats.Hubs
             var item = ConnectedUsers.FirstOrDefault(x => x.ConnectionId == Context.ConnectionId);
             if (item != null)
             {
-                ConnectedUsers.Remove(item);
+                ImmutableInterlocked.Update(ref ConnectedUsers, users => users.Remove(item));
 
                 var remainingConnections = ConnectedUsers.Where(u => u.UnibaseId == item.UnibaseId);
 
@@ -186,7 +187,10 @@ namespace UniConnect.Chats.Hubs
         #region UnConnectedUser
         public void UserDisConnected(long userId)
         {
-            RemoveUser(userId);
+            if (ConnectedUsers.Any(u => u.ConnectionId == Context.ConnectionId && u.UserId == userId))
+            {
+                RemoveUser(userId);
+            }
         }
         #endregion
 
@@ -207,10 +211,10 @@ namespace UniConnect.Chats.Hubs
                
                 foreach (ChatRecipient recipient in finalrecipients)
                 {
-                    var conns = ConnectedUsers.Where(u => u.UserId == recipient.RecipientId && recipient.RecipientId != packet.FromUserId).Select(u => u.ConnectionId).FirstOrDefault();
-                    if (!string.IsNullOrEmpty(conns))
+                    var conns = ConnectedUsers.Where(u => u.UserId == recipient.RecipientId && recipient.RecipientId != packet.FromUserId).Select(u => u.ConnectionId).ToList();
+                    if (conns.Count > 0)
                     {
-                        await Clients.Client(conns).SendAsync(ClientMethods.onUserTyping.ToString(), packet);
+                        await Clients.Clients(conns).SendAsync(ClientMethods.onUserTyping.ToString(), packet);
                     }
                 }
             }
@@ -313,6 +317,7 @@ namespace UniConnect.Chats.Hubs
             chatobj.Message = packet.Message;
             chatobj.LastSeen = packet.LastSeen;
             chatobj.MessageStatusId = packet.MessageStatusId;
+            chatobj.MessageDeliveredDate = packet.MessageDeliveredDate;
             chatobj.StatusId = packet.StatusId;
             chatobj.CreatedBy = packet.CreatedBy;
             chatobj.FilePath = packet.FilePath;
@@ -456,8 +461,12 @@ namespace UniConnect.Chats.Hubs
 
         public async Task DeleteForAll(MessageDetails packet)
         {
-            
-            var conns = ConnectedUsers.Where(u => u.UserId != packet.FromUserId).Select(u => u.ConnectionId).ToList();
+            SelectRequest srequest = new SelectRequest()
+            {
+                Identity = GetIdentity(packet.SessionId)
+            };
+            var users = await GetChatManager().GetToRecipientsAsync(srequest, packet.ChatGroupId, packet.FromUserId);
+            var conns = ConnectedUsers.Where(u => users.Contains(u.UserId)).Select(u => u.ConnectionId).ToList();
             if (conns.Count > 0)
             {
                 foreach (var con in conns)
@@ -682,10 +691,10 @@ namespace UniConnect.Chats.Hubs
             List<ChatUser> connections = new List<ChatUser>();
             foreach (Participant participant in participants) 
             {
-                var conn = ConnectedUsers.Where(x => x.UserId == participant.ParticipantId).FirstOrDefault();
-                if (conn != null)
+                var conn = ConnectedUsers.Where(x => x.UserId == participant.ParticipantId).ToList();
+                if (conn.Count > 0)
                 {
-                    connections.Add(conn);
+                    connections.AddRange(conn);
                 }
 
             }
@@ -766,10 +775,10 @@ namespace UniConnect.Chats.Hubs
             List<ChatUser> connections = new List<ChatUser>();
             foreach (Participant participant in participants)
             {
-                var conn = ConnectedUsers.Where(x => x.UserId == participant.ParticipantId).FirstOrDefault();
-                if (conn != null)
+                var conn = ConnectedUsers.Where(x => x.UserId == participant.ParticipantId).ToList();
+                if (conn.Count > 0)
                 {
-                    connections.Add(conn);
+                    connections.AddRange(conn);
                 }
 
             }
@@ -791,14 +800,14 @@ namespace UniConnect.Chats.Hubs
             var id = Context.ConnectionId;
             if (ConnectedUsers.Count(x => x.ConnectionId == id) == 0)
             {
-                ConnectedUsers.Add(new ChatUser
+                ImmutableInterlocked.Update(ref ConnectedUsers, users => users.Add(new ChatUser
                 {
                     ConnectionId = Context.ConnectionId,
                     UserName = userName,
                     UnibaseId = unibaseId,
                     UserId = userId,
                     SessionId = sessionId
-                });
+                }));
             }
 
         }
@@ -808,7 +817,7 @@ namespace UniConnect.Chats.Hubs
             var usersToRemove = ConnectedUsers.Where(u => u.UserId == userId).ToList();
             foreach (var ChatUser in usersToRemove)
             {
-                ConnectedUsers.Remove(ChatUser);
+                ImmutableInterlocked.Update(ref ConnectedUsers, users => users.Remove(ChatUser));
             }
         }
 
@@ -818,7 +827,7 @@ namespace UniConnect.Chats.Hubs
             var userConnectionsToRemove = ConnectedUsers.Where(u => u.ConnectionId == connectionId).ToList();
             foreach (var ChatUser in userConnectionsToRemove)
             {
-                ConnectedUsers.Remove(ChatUser);
+                ImmutableInterlocked.Update(ref ConnectedUsers, users => users.Remove(ChatUser));
             }
         }
 
@@ -900,10 +909,10 @@ namespace UniConnect.Chats.Hubs
                 {
                     if (chatRecipient.RecipientId != request.Identity.UserId)
                     {
-                        var conn = ConnectedUsers.Where(x => x.UserId == chatRecipient.RecipientId).Select(x => x.ConnectionId).FirstOrDefault();
-                        if (!string.IsNullOrEmpty(conn))
+                        var conn = ConnectedUsers.Where(x => x.UserId == chatRecipient.RecipientId).Select(x => x.ConnectionId).ToList();
+                        if (conn.Count > 0)
                         {
-                            await Clients.Client(conn).SendAsync(ClientMethods.onMessageReceived.ToString(), _packet);
+                            await Clients.Clients(conn).SendAsync(ClientMethods.onMessageReceived.ToString(), _packet);
                         }
 
                     }

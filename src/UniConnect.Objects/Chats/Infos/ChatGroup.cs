@@ -42,7 +42,7 @@ namespace UniConnect.Chats.Infos
 
         public override string __PkColumn
         {
-            get { return "ChatId"; }
+            get { return "ChatGroupId"; }
         }
 
         public string __TableName

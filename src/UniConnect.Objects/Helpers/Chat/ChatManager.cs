@@ -349,7 +349,7 @@ namespace UniConnect.Chats.Managers
 
         foreach (var chatid in messages)
         {
-          SelectResponse<Chat> chatInfo = await GetChatAsync(srequest, chatid);
+          SelectResponse<Chat> chatInfo = await GetChatAsync(SelectRequest.FromRequest(request), chatid);
           if (chatInfo.Result is null)
           {
             continue;
@@ -476,8 +476,6 @@ namespace UniConnect.Chats.Managers
         {
           if (obj.GroupMessageType == 0)
           {
-            await SendPushNotificationAsync(srequest, chatrecipients.Result, chatEntity, remindermessage);
-
             string lastmessage = obj.Message;
             if (obj.FilePath is not null)
             {
@@ -493,6 +491,7 @@ namespace UniConnect.Chats.Managers
                 remindermessage = remindermessage + " " + obj.FileName.Substring(0, length);
               }
             }
+            await SendPushNotificationAsync(srequest, chatrecipients.Result, chatEntity, remindermessage);
             await updatelastmessgeAsync(srequest, lastmessage, chatrecipients.Result);
           }
         }
@@ -567,7 +566,7 @@ namespace UniConnect.Chats.Managers
       if (data.Result != null && data.Result.Count > 0)
       {
         media = data.Result.Where(x => x.ClearChatFor == null && !x.IsDelete).ToList();
-        var chatlist2 = data.Result.Where(x => x.ClearChatFor != null && !x.ClearChatFor.Contains(request.Identity.UserId.ToString()) && !x.BlockedContacts.Contains(request.Identity.UserId.ToString())).ToList();
+        var chatlist2 = data.Result.Where(x => x.ClearChatFor != null && !x.ClearChatFor.Split(',').Contains(request.Identity.UserId.ToString()) && (x.BlockedContacts is null || !x.BlockedContacts.Split('|').Contains(request.Identity.UserId.ToString()))).ToList();
         media.AddRange(chatlist2);
       }
 
@@ -582,10 +581,10 @@ namespace UniConnect.Chats.Managers
       if (chats != null && chats.Count > 0)
       {
         List<Chat> chatlist1 = chats.Where(x => x.ClearChatFor == null).ToList();
-        var chatlist2 = chats.Where(x => x.ClearChatFor != null && !x.ClearChatFor.Contains(srequest.Identity.UserId.ToString()));
+        var chatlist2 = chats.Where(x => x.ClearChatFor != null && !x.ClearChatFor.Split(',').Contains(srequest.Identity.UserId.ToString()));
         chatlist1.AddRange(chatlist2);
         chatlist1 = chatlist1.Where(x => x.GroupMessageType == 0).ToList();
-        chatlist1 = chatlist1.Where(x => !x.BlockedContacts.Contains(srequest.Identity.UserId.ToString())).ToList();
+        chatlist1 = chatlist1.Where(x => x.BlockedContacts is null || !x.BlockedContacts.Split('|').Contains(srequest.Identity.UserId.ToString())).ToList();
         chats = chatlist1.OrderBy(x => x.MessageSentDate).ToList();
         if (chats.Count > 0)
         {
@@ -725,7 +724,6 @@ namespace UniConnect.Chats.Managers
               chatRecipientEntity.LastMessage = message;
               var result = await _repository.SaveAsync(request, chatRecipientEntity);
               chatRecipientEntity = result.Result;
-              if (requestTrans.StartedLocal) await request.CommitTransactionAsync();
             }
           }
 
@@ -752,16 +750,12 @@ namespace UniConnect.Chats.Managers
         }
         else
         {
-          bool result = isstared.Contains(currentUser.ToString());
+          List<string> staredBy = isstared.Split('|').ToList();
+          bool result = staredBy.Remove(currentUser.ToString());
 
           if (result)
           {
-            isstared = chatentity.IsStared.Replace("|" + currentUser.ToString(), "");
-
-            if (isstared == currentUser.ToString())
-            {
-              isstared = chatentity.IsStared.Replace(currentUser.ToString(), "");
-            }
+            isstared = string.Join("|", staredBy);
           }
           else
           {
@@ -789,7 +783,7 @@ namespace UniConnect.Chats.Managers
         for (int i = 0; i < dt.Rows.Count; i++)
         {
           object[] item = dt.Rows[i].ItemArray;
-          SelectResponse<List<Chat>> chats = await GetChatsAsync(sRequest, Convert.ToInt64(item[2].ToString()), sRequest.Identity.UserId);
+          SelectResponse<List<Chat>> chats = await GetChatsAsync(new SelectRequest(sRequest.Transaction) { Identity = sRequest.Identity }, Convert.ToInt64(item[2].ToString()), sRequest.Identity.UserId);
           chatcount = chatcount + chats.Result.Count;
         }
       }
@@ -813,9 +807,9 @@ namespace UniConnect.Chats.Managers
       if (unReadChats.Result != null)
       {
         List<Chat> records = unReadChats.Result.Where(x => x.ReadUsers == null).ToList();
-        unReadRecords = unReadChats.Result.Where(x => x.ReadUsers != null && !x.ReadUsers.Contains(request.Identity.UserId.ToString())).ToList();
+        unReadRecords = unReadChats.Result.Where(x => x.ReadUsers != null && !x.ReadUsers.Split('|').Contains(request.Identity.UserId.ToString())).ToList();
         unReadRecords.AddRange(records);
-        unReadRecords = unReadRecords.Where(x => x.BlockedContacts is null || !x.BlockedContacts.Contains(request.Identity.UserId.ToString())).ToList();
+        unReadRecords = unReadRecords.Where(x => x.BlockedContacts is null || !x.BlockedContacts.Split('|').Contains(request.Identity.UserId.ToString())).ToList();
       }
 
       return new SelectResponse<List<Chat>> { Result = unReadRecords };
@@ -866,7 +860,7 @@ namespace UniConnect.Chats.Managers
             }
             else
             {
-              if (!chat.ReadUsers.Contains(srequest.Identity.UserId.ToString()))
+              if (!chat.ReadUsers.Split('|').Contains(srequest.Identity.UserId.ToString()))
                 chatinfo.ReadUsers = chatinfo.ReadUsers + "|" + srequest.Identity.UserId.ToString();
             }
 
@@ -979,7 +973,7 @@ namespace UniConnect.Chats.Managers
             }
             else
             {
-              if (!chatinfo.RecievedUsers.Contains(srequest.Identity.UserId.ToString()))
+              if (!chatinfo.RecievedUsers.Split('|').Contains(srequest.Identity.UserId.ToString()))
                 chatinfo.RecievedUsers = chatinfo.RecievedUsers + "|" + srequest.Identity.UserId.ToString();
             }
 
@@ -1038,7 +1032,6 @@ namespace UniConnect.Chats.Managers
             chatRecipientEntity.LastMessage = " ";
             var result = await _repository.SaveAsync(request, chatRecipientEntity);
             chatRecipientEntity = result.Result;
-            if (requestTrans.StartedLocal) await request.CommitTransactionAsync();
           }
         }
         if (requestTrans.StartedLocal) await request.CommitTransactionAsync();
@@ -1257,7 +1250,7 @@ namespace UniConnect.Chats.Managers
         QuotedMessage = chatInfo.QuotedMessage,
         TempId = chatInfo.TempId,
         MessageType = chatInfo.MessageType,
-        MessageSentDate = DateTime.UtcNow,
+        MessageSentDate = chatInfo.MessageSentDate,
         Users = chatInfo.Users,
         FromUserName = chatInfo.FromUserName,
         RecievedUsers = chatInfo.RecievedUsers,
@@ -1522,7 +1515,7 @@ namespace UniConnect.Chats.Managers
 
         if (requestTrans.StartedLocal) await request.RollbackTransactionAsync();
 
-        return ActionResponse.CreateSuccessResponse(response.Message);
+        return ActionResponse.CreateErrorResponse(response.Code, response.Message);
       }
     }
 
@@ -1533,7 +1526,9 @@ namespace UniConnect.Chats.Managers
       SelectResponse<ChatRecipient> chatRecipientinfo = await GetChatRecipientAsync(srequest, chatGroupId, recipientId);
       SelectResponse<ChatRecipient> adminStatus = await GetChatRecipientAsync(srequest, chatGroupId, request.Identity.UserId);
 
-      if (chatRecipientinfo != null)
+      if (adminStatus.Result is null || !adminStatus.Result.IsAdmin)
+        return ActionResponse.CreateErrorResponse("403", "Not an admin");
+      if (chatRecipientinfo.Result != null)
       {
         ChatRecipientEntity res = await _repository.GetAsync<ChatRecipientEntity>(srequest, chatRecipientinfo.Result.ChatRecipientId);
         res.IsAdmin = isadmin;
