@@ -16,6 +16,7 @@ using Unibase.Platform.Managers;
 using Unibase.Platform.Membership.Managers;
 using Unibase.Platform.Membership.Infos;
 using UniConnect.Chats.Entities;
+using UniConnect.Chats.Enums;
 using UniConnect.Chats.Infos;
 using Unibase.Platform.Reminders.Managers;
 using Unibase.Platform.Reminders.Requests;
@@ -461,7 +462,7 @@ namespace UniConnect.Chats.Managers
           bool result = Uri.TryCreate(uriName, UriKind.Absolute, out Uri uriResult) && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
           if (result)
           {
-            chatEntity.MessageType = 3;
+            chatEntity.MessageType = (int)MessageType.Url;
           }
           chatEntity.Message = EncryptAsync(obj.Message);
         }
@@ -556,7 +557,7 @@ namespace UniConnect.Chats.Managers
     {
       List<Chat> media = new List<Chat>();
       Exp exp1 = Exp.Eq(Chat.Property.ChatGroupId.ToString(), chatgroupId);
-      Exp exp2 = !Exp.Eq(Chat.Property.MessageType.ToString(), 1);
+      Exp exp2 = !Exp.Eq(Chat.Property.MessageType.ToString(), (int)MessageType.Text);
       Exp exp3 = Exp.Eq(Chat.Property.GroupMessageType.ToString(), 0);
       Exp exp = exp1 & exp2 & exp3;
 
