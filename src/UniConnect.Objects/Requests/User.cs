@@ -18,7 +18,7 @@ namespace UniConnect.Chats.Requests
 
 		public long ToUserId { get; set; }
 
-		public long ChatGropuId { get; set; }
+		public long ChatGroupId { get; set; }
 
 		public virtual List<ChatGroup> Groups { get; set; }
 	}

@@ -815,9 +815,9 @@ namespace UniConnect.Chats.Hubs
         private void RemoveUser(long userId)
         {
             var usersToRemove = ConnectedUsers.Where(u => u.UserId == userId).ToList();
-            foreach (var ChatUser in usersToRemove)
+            foreach (var chatUser in usersToRemove)
             {
-                ImmutableInterlocked.Update(ref ConnectedUsers, users => users.Remove(ChatUser));
+                ImmutableInterlocked.Update(ref ConnectedUsers, users => users.Remove(chatUser));
             }
         }
 
@@ -825,9 +825,9 @@ namespace UniConnect.Chats.Hubs
         private void RemoveConnection(string connectionId)
         {
             var userConnectionsToRemove = ConnectedUsers.Where(u => u.ConnectionId == connectionId).ToList();
-            foreach (var ChatUser in userConnectionsToRemove)
+            foreach (var chatUser in userConnectionsToRemove)
             {
-                ImmutableInterlocked.Update(ref ConnectedUsers, users => users.Remove(ChatUser));
+                ImmutableInterlocked.Update(ref ConnectedUsers, users => users.Remove(chatUser));
             }
         }
 

@@ -67,7 +67,7 @@ namespace UniConnect.Chats.Infos
 
         public override Select GetQuery()
         {
-           string[] S = new string[]
+           string[] columns = new string[]
            {
                 "unibasenotify_chatrecipients.chatrecipientid",
                 "unibasenotify_chatrecipients.chatgroupid",
@@ -90,7 +90,7 @@ namespace UniConnect.Chats.Infos
            };
 
             return new Select("unibasenotify_chatrecipients")
-               .Columns(S)
+               .Columns(columns)
                .InnerJoin("galmeliocrm_contacts", Exp.EqColumns($"unibasenotify_chatrecipients.recipientid", $"galmeliocrm_contacts.contactid"))
                .InnerJoin("unibasenotify_chatgroups", Exp.EqColumns($"unibasenotify_chatrecipients.chatgroupid", $"unibasenotify_chatgroups.chatgroupid"));
         }

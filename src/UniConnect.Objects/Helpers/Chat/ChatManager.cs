@@ -274,7 +274,7 @@ namespace UniConnect.Chats.Managers
       exp1 &= Exp.Eq(ChatGroup.Property.Recipient2.ToString(), Recipient2, "Recipient2_1");
 
       Exp exp2 = Exp.Eq(ChatGroup.Property.Recipient2.ToString(), Recipient1, "Recipient2_2");
-      exp2 &= Exp.Eq(ChatGroup.Property.Recipient1.ToString(), Recipient2, "Recipient2_1");
+      exp2 &= Exp.Eq(ChatGroup.Property.Recipient1.ToString(), Recipient2, "Recipient1_2");
 
       Exp finalexp = exp1 | exp2;
       request.Filter(finalexp);
@@ -288,7 +288,7 @@ namespace UniConnect.Chats.Managers
       exp1 &= Exp.Eq(ChatGroup.Property.Recipient2.ToString(), Recipient2, "Recipient2_1");
 
       Exp exp2 = Exp.Eq(ChatGroup.Property.Recipient2.ToString(), Recipient1, "Recipient2_2");
-      exp2 &= Exp.Eq(ChatGroup.Property.Recipient1.ToString(), Recipient2, "Recipient2_1");
+      exp2 &= Exp.Eq(ChatGroup.Property.Recipient1.ToString(), Recipient2, "Recipient1_2");
 
       Exp finalexp = exp1 | exp2;
       request.Filter(finalexp);
@@ -464,7 +464,7 @@ namespace UniConnect.Chats.Managers
           {
             chatEntity.MessageType = (int)MessageType.Url;
           }
-          chatEntity.Message = EncryptAsync(obj.Message);
+          chatEntity.Message = Encrypt(obj.Message);
         }
 
         var data = await _nsRepository.SaveAsync(request, chatEntity);
@@ -597,12 +597,12 @@ namespace UniConnect.Chats.Managers
 
     public async Task<string> GetMessageLastUpdatedDateAsync(SelectRequest srequest, long chatgroupid)
     {
-      string LastRecodDate = "";
+      string lastRecordDate = "";
       SelectResponse<Chat> lastrecord = await GetLastMessageAsync(srequest, chatgroupid);
       if (lastrecord.Result != null && lastrecord.Result.MessageSentDate != default)
-        LastRecodDate = lastrecord.Result.MessageSentDate.ToString("MM-dd-yyyy HH:mm:ss");
+        lastRecordDate = lastrecord.Result.MessageSentDate.ToString("MM-dd-yyyy HH:mm:ss");
 
-      return LastRecodDate;
+      return lastRecordDate;
     }
 
     public async Task<ActionResponse> updatelastmessgeAsync(SelectRequest request, string lastmessage, List<ChatRecipient> chatRecipients)
@@ -673,13 +673,13 @@ namespace UniConnect.Chats.Managers
         chatentity.MessageDeliveredDate = null;
         chatentity.MessageReadDate = null;
 
-        SelectResponse<Chat> chatlistarray = await GetLastMessageAsync(srequest, chatentity.ChatGroupId);
-        if (chatlistarray.Result.ChatId == chatId)
+        SelectResponse<Chat> lastMessage = await GetLastMessageAsync(srequest, chatentity.ChatGroupId);
+        if (lastMessage.Result.ChatId == chatId)
         {
           SelectResponse<List<ChatRecipient>> Chatrecipients = await GetChatRecipientsbyChatGroupIdAsync(srequest, chatentity.ChatGroupId);
           for (int i = 0; i < Chatrecipients.Result.Count; i++)
           {
-            if (Chatrecipients.Result[i].RecipientId != chatlistarray.Result.FromUserId)
+            if (Chatrecipients.Result[i].RecipientId != lastMessage.Result.FromUserId)
             {
               ChatRecipientEntity chatRecipientEntity = await _repository.GetAsync<ChatRecipientEntity>(srequest, Chatrecipients.Result[i].ChatRecipientId);
               chatRecipientEntity.LastMessage = "This message was deleted";
@@ -711,11 +711,11 @@ namespace UniConnect.Chats.Managers
         ChatManager obj = new ChatManager();
         if (index == 0)
         {
-          Chat lastchatarray = chatlistarray.Result[index];
-          SelectResponse<List<ChatRecipient>> Chatrecipients = await obj.GetChatRecipientsbyChatGroupIdAsync(srequest, lastchatarray.ChatGroupId);
+          Chat lastChat = chatlistarray.Result[index];
+          SelectResponse<List<ChatRecipient>> Chatrecipients = await obj.GetChatRecipientsbyChatGroupIdAsync(srequest, lastChat.ChatGroupId);
           for (int i = 0; i < Chatrecipients.Result.Count; i++)
           {
-            if (Chatrecipients.Result[i].ChatGroupId == lastchatarray.ChatGroupId)
+            if (Chatrecipients.Result[i].ChatGroupId == lastChat.ChatGroupId)
             {
               long ChatRecipientId = Chatrecipients.Result[i].ChatRecipientId;
               ChatRecipientEntity chatRecipientEntity = await _repository.GetAsync<ChatRecipientEntity>(srequest, ChatRecipientId);
@@ -849,9 +849,9 @@ namespace UniConnect.Chats.Managers
       {
         foreach (Chat chat in chats.Result)
         {
-          List<long> getToRecipeints = await GetToRecipientsAsync(srequest, chatgroupid, chat.FromUserId);
+          List<long> toRecipients = await GetToRecipientsAsync(srequest, chatgroupid, chat.FromUserId);
 
-          if (getToRecipeints.Count > 0)
+          if (toRecipients.Count > 0)
           {
             ChatEntity chatinfo = await _nsRepository.GetAsync<ChatEntity>(srequest, chat.ChatId);
 
@@ -869,8 +869,8 @@ namespace UniConnect.Chats.Managers
             readUsers = readUsers.Where(x => x != "").ToList();
             var users = readUsers.Select(long.Parse).ToList();
 
-            List<long> isMessageRead = getToRecipeints.Except(users).ToList();
-            if (isMessageRead.Count == 0)
+            List<long> unreadBy = toRecipients.Except(users).ToList();
+            if (unreadBy.Count == 0)
             {
               chatinfo.MessageReadDate = DateTime.UtcNow.ToString();
             }
@@ -943,9 +943,9 @@ namespace UniConnect.Chats.Managers
       SelectResponse<List<ChatRecipient>> chatGroups = await GetConnectedGroupsAsync(srequest, srequest.Identity.UserId);
       if (chatGroups.Result != null)
       {
-        foreach (ChatRecipient chatGroupIfo in chatGroups.Result)
+        foreach (ChatRecipient chatGroupInfo in chatGroups.Result)
         {
-          await updateReceivedUsersAsync(request, chatGroupIfo.ChatGroupId);
+          await updateReceivedUsersAsync(request, chatGroupInfo.ChatGroupId);
         }
       }
 
@@ -962,9 +962,9 @@ namespace UniConnect.Chats.Managers
       {
         foreach (Chat chat in chats.Result)
         {
-          List<long> getToRecipeints = await GetToRecipientsAsync(srequest, chatgroupid, chat.FromUserId);
+          List<long> toRecipients = await GetToRecipientsAsync(srequest, chatgroupid, chat.FromUserId);
 
-          if (getToRecipeints.Count > 0)
+          if (toRecipients.Count > 0)
           {
             ChatEntity chatinfo = await _nsRepository.GetAsync<ChatEntity>(srequest, chat.ChatId);
 
@@ -981,8 +981,8 @@ namespace UniConnect.Chats.Managers
             IEnumerable<string> receivedUsers = chatinfo.RecievedUsers.Split("|").ToList().Where(x => x != "");
             List<long> users = receivedUsers.Select(long.Parse).ToList();
 
-            List<long> isMessageRead = getToRecipeints.Except(users).ToList();
-            if (isMessageRead.Count == 0)
+            List<long> notReceivedBy = toRecipients.Except(users).ToList();
+            if (notReceivedBy.Count == 0)
             {
               chatinfo.MessageDeliveredDate = DateTime.UtcNow.ToString();
             }
@@ -1087,7 +1087,7 @@ namespace UniConnect.Chats.Managers
       SelectResponse<Conversation> result = await GetSingleAsync<Conversation>(request);
       if (!string.IsNullOrEmpty(result.Result.Message))
       {
-        result.Result.Message = EncryptAsync(result.Result.Message);
+        result.Result.Message = Encrypt(result.Result.Message);
       }
       return result;
     }
@@ -1101,7 +1101,7 @@ namespace UniConnect.Chats.Managers
         ChatEntity chatEntity = await _nsRepository.GetAsync<ChatEntity>(srequest, ChatId);
         if (!string.IsNullOrEmpty(Message))
         {
-          chatEntity.Message = EncryptAsync(Message);
+          chatEntity.Message = Encrypt(Message);
         }
         chatEntity.IsEdit = true;
         await _nsRepository.SaveAsync(request, chatEntity);
@@ -1123,11 +1123,11 @@ namespace UniConnect.Chats.Managers
     {
       return await GetListAsync<ChatContact>(request);
     }
-    private string EncryptAsync(string message)
+    private string Encrypt(string message)
     {
       return message;
     }
-    private string DecryptAsync(string message)
+    private string Decrypt(string message)
     {
       return message;
     }
@@ -1414,10 +1414,10 @@ namespace UniConnect.Chats.Managers
       SelectRequest srequest = SelectRequest.FromRequest(arequest);
       using (RequestTransaction tran = await arequest.BeginTransactionAsync())
       {
-        ChatRecipientEntity chatrecipinet = await _repository.GetAsync<ChatRecipientEntity>(srequest, chatrecipientid);
-        chatrecipinet.IsBlock = !chatrecipinet.IsBlock;
+        ChatRecipientEntity chatRecipientEntity = await _repository.GetAsync<ChatRecipientEntity>(srequest, chatrecipientid);
+        chatRecipientEntity.IsBlock = !chatRecipientEntity.IsBlock;
 
-        ActionResponse<ChatRecipientEntity> result = await _repository.SaveAsync(arequest, chatrecipinet);
+        ActionResponse<ChatRecipientEntity> result = await _repository.SaveAsync(arequest, chatRecipientEntity);
         if (tran.StartedLocal)
         {
           await arequest.CommitTransactionAsync();
