@@ -268,9 +268,7 @@ namespace UniConnect.Chats.Hubs
             var recipients = await GetChatManager().GetToRecipientsAsync(srequest, packet.ChatGroupId, packet.FromUserId);
             var ConnectUsers = from connection in ConnectedUsers join User in recipients on connection.UserId equals User select connection.UserId;
 
-            string recivedUsers = string.Join<long>("|", ConnectUsers);
-
-            chatobj.RecievedUsers = recivedUsers;
+            chatobj.RecievedUsers = string.Join<long>("|", ConnectUsers);
 
             var recievedUsers = chatobj.RecievedUsers.Split("|").ToList().Where(x => x != "");
 
@@ -344,9 +342,7 @@ namespace UniConnect.Chats.Hubs
             var activeChatGroups = ConnectedUsers.Where(x => x.ActiveChatGroupId == packet.ChatGroupId).ToList();
             var ConnectUsers = from connection in activeChatGroups join User in recipients on connection.UserId equals User select connection.UserId;
 
-            string ReadUsers = string.Join<long>("|", ConnectUsers);
-
-            chatobj.ReadUsers = ReadUsers;
+            chatobj.ReadUsers = string.Join<long>("|", ConnectUsers);
 
             var readUsers = chatobj.ReadUsers.Split("|").ToList().Where(x => x != "");
 

@@ -15,7 +15,6 @@ namespace UniConnect.Chats.Infos
         public System.Int64 FromUserId { get; set; }
 
         public System.Int64 ToUserId { get; set; }
-        #region Properties
 
 
         public System.String Message { get; set; }
@@ -60,7 +59,6 @@ namespace UniConnect.Chats.Infos
 
         public System.Int32 MessageType { get; set; }
 
-        #endregion
         #endregion
 
 

@@ -209,16 +209,13 @@ namespace UniConnect.Chats.Managers
         if (message.StartsWith('*') && message.EndsWith('*'))
         {
           message = message.Replace('*', ' ');
-          message = message.Replace('*', ' ');
         }
         else if (message.StartsWith('_') && message.EndsWith('_'))
         {
           message = message.Replace('_', ' ');
-          message = message.Replace('_', ' ');
         }
         else if (message.StartsWith('~') && message.EndsWith('~'))
         {
-          message = message.Replace('~', ' ');
           message = message.Replace('~', ' ');
         }
         chatEntity.LastMessage = message;
@@ -708,11 +705,10 @@ namespace UniConnect.Chats.Managers
         SelectResponse<List<Chat>> chatlistarray = await GetChatsByGroupIdAsync(srequest, chatentity.ChatGroupId);
 
         int index = chatlistarray.Result.FindIndex(c => c.ChatId == chatId);
-        ChatManager obj = new ChatManager();
         if (index == 0)
         {
           Chat lastChat = chatlistarray.Result[index];
-          SelectResponse<List<ChatRecipient>> Chatrecipients = await obj.GetChatRecipientsbyChatGroupIdAsync(srequest, lastChat.ChatGroupId);
+          SelectResponse<List<ChatRecipient>> Chatrecipients = await GetChatRecipientsbyChatGroupIdAsync(srequest, lastChat.ChatGroupId);
           for (int i = 0; i < Chatrecipients.Result.Count; i++)
           {
             if (Chatrecipients.Result[i].ChatGroupId == lastChat.ChatGroupId)
@@ -1019,8 +1015,7 @@ namespace UniConnect.Chats.Managers
           }
         }
 
-        ChatManager obj = new ChatManager();
-        SelectResponse<List<ChatRecipient>> Chatrecipients = await obj.GetChatRecipientsbyChatGroupIdAsync(srequest, chatGroupId);
+        SelectResponse<List<ChatRecipient>> Chatrecipients = await GetChatRecipientsbyChatGroupIdAsync(srequest, chatGroupId);
         for (int i = 0; i < Chatrecipients.Result.Count; i++)
         {
           if (Chatrecipients.Result[i].RecipientId == srequest.Identity.UserId)
