@@ -341,7 +341,6 @@ namespace UniConnect.Chats.Managers
     public async Task<ActionResponse<List<ChatContact>>> MultipleForwardAsync(ActionRequest request, List<Dictionary<string, object>> recipients, List<string> messages)
     {
       List<ChatContact> list = new List<ChatContact>();
-      SelectRequest srequest = SelectRequest.FromRequest(request);
       foreach (var ids in recipients)
       {
 
